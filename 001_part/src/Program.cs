@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.WindowsRuntime; // AsTask() bridging
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using System.Threading.Tasks;
 using Windows.ApplicationModel;
@@ -131,7 +132,10 @@ static class Program
             if (request != null && request.TryGetValue("id", out id)) return ToInt(id);
         }
         catch { }
-        return 0;
+        // A line that is not valid JSON still has its id read from the text, such as 12 from
+        // {"id":12,"cmd":.
+        var match = Regex.Match(line, "\"id\"\\s*:\\s*(-?\\d+)");
+        return match.Success ? ToInt(match.Groups[1].Value) : 0;
     }
 
     static object Get(Dictionary<string, object> map, string key)
