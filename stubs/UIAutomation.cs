@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Windows.Automation.Text;
 
 namespace System.Windows.Automation {
@@ -14,6 +15,8 @@ namespace System.Windows.Automation {
     internal static readonly string[] Lines = Load();
     // The document's text holds its lines joined by newlines.
     internal static readonly string Text = string.Join("\n", Lines);
+    // The document is as wide as its longest line.
+    internal static readonly int Width = Lines.Length == 0 ? 0 : Lines.Max(line => line.Length);
 
     static string[] Load() {
       var path = Environment.GetEnvironmentVariable("UIA_STUB_SCREEN");
@@ -56,9 +59,7 @@ namespace System.Windows.Automation {
     // longest line; the rest is desktop.
     public static AutomationElement FromPoint(Point pt) {
       if (pt.X < 0 || pt.Y < 0) return null;
-      int width = 0;
-      foreach (var line in Screen.Lines) width = Math.Max(width, line.Length);
-      bool inDocument = pt.X < width * Screen.CellWidth && pt.Y < Screen.Lines.Length * Screen.CellHeight;
+      bool inDocument = pt.X < Screen.Width * Screen.CellWidth && pt.Y < Screen.Lines.Length * Screen.CellHeight;
       return inDocument ? DocumentElement : Desktop;
     }
 
@@ -111,13 +112,14 @@ namespace System.Windows.Automation.Text {
     // Each line that the range covers gives one rectangle; a newline takes the cell after its line.
     public Rect[] GetBoundingRectangles() {
       var rectangles = new List<Rect>();
-      for (int line = 0; line < Screen.Lines.Length; line++) {
-        int lineStart = Screen.LineStart(line);
-        int from = Math.Max(_start, lineStart), to = Math.Min(_end, lineStart + Screen.Lines[line].Length + 1);
+      for (int line = 0, lineStart = 0; line < Screen.Lines.Length; line++) {
+        int lineEnd = lineStart + Screen.Lines[line].Length + 1;
+        int from = Math.Max(_start, lineStart), to = Math.Min(_end, lineEnd);
         if (from < to) {
           rectangles.Add(new Rect((from - lineStart) * Screen.CellWidth, line * Screen.CellHeight,
             (to - from) * Screen.CellWidth, Screen.CellHeight));
         }
+        lineStart = lineEnd;
       }
       return rectangles.ToArray();
     }
