@@ -160,7 +160,7 @@ namespace Windows.Services.Store
 
     public struct StorePackageUpdateStatus
     {
-        // The progress is given in percent, from 0 to 100.
+        // The progress is given as a fraction, from 0 to 1.
         public double PackageDownloadProgress { get; internal set; }
     }
 
@@ -320,7 +320,7 @@ namespace Windows.Services.Store
                 for (int i = 0; i < updates.Count; i++)
                 {
                     _installed.Add(updates[i].CatalogVersion);
-                    report(new StorePackageUpdateStatus { PackageDownloadProgress = 100.0 * (i + 1) / updates.Count });
+                    report(new StorePackageUpdateStatus { PackageDownloadProgress = (double)(i + 1) / updates.Count });
                 }
                 return new StorePackageUpdateResult();
             });

@@ -367,9 +367,10 @@ static class Program
         operation.Progress = new AsyncOperationProgressHandler<StorePackageUpdateResult, StorePackageUpdateStatus>(
             (asyncInfo, progress) => {
                 int pct = 0;
-                // The value is rounded to the nearest whole number and then clamped. For example,
-                // 99.6 becomes 100, and -3 becomes 0.
-                try { pct = (int)Math.Round(progress.PackageDownloadProgress); } catch { }
+                // The Store reports a fraction from 0 to 1. It is turned into percent, rounded to the
+                // nearest whole number and then clamped. For example, 0.996 becomes 100, and -0.03
+                // becomes 0.
+                try { pct = (int)Math.Round(progress.PackageDownloadProgress * 100); } catch { }
                 if (pct < 0) pct = 0;
                 if (pct > 100) pct = 100;
                 Emit(new Dictionary<string, object> { { "event", "storeUpdateProgress" }, { "pct", pct } });
