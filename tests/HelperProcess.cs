@@ -24,9 +24,9 @@ sealed class HelperProcess : IDisposable
 
     public static string Stub(string name) => Path.Combine(Root, "stubs", name);
 
-    public static HelperProcess Store(params (string, string)[] environment) => new HelperProcess("001_part/bin/Debug/net48/StoreHelper.exe", environment);
+    public static HelperProcess Store(params (string, string)[] environment) => new HelperProcess("StoreHelper/bin/Debug/net48/StoreHelper.exe", environment);
 
-    public static HelperProcess Uia() => new HelperProcess("002_part/bin/Debug/net48/UiaHelper.exe", ("UIA_STUB_SCREEN", Stub("screen.txt")));
+    public static HelperProcess Uia() => new HelperProcess("UiaHelper/bin/Debug/net48/UiaHelper.exe", ("UIA_STUB_SCREEN", Stub("screen.txt")));
 
     public void Write(string line)
     {
