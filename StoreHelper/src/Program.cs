@@ -200,7 +200,7 @@ static class Program
     }
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    static extern int GetCurrentPackageFullName(ref int packageFullNameLength, System.Text.StringBuilder packageFullName);
+    static extern int GetCurrentPackageFullName(ref int packageFullNameLength, StringBuilder packageFullName);
 
     static Task<Dictionary<string, object>> Handshake()
     {
@@ -214,7 +214,7 @@ static class Program
         string pfn = null;
         if (isPackaged && packageFullNameLength > 0)
         {
-            var sb = new System.Text.StringBuilder(packageFullNameLength);
+            var sb = new StringBuilder(packageFullNameLength);
             // If the second call fails, the process is reported as unpackaged rather than
             // returning a partial name.
             if (GetCurrentPackageFullName(ref packageFullNameLength, sb) == 0)
@@ -321,8 +321,7 @@ static class Program
         return new Dictionary<string, object> { { "key", key } };
     }
 
-    // GetUpdatesAsync → context.GetAppAndOptionalStorePackageUpdatesAsync()
-    // Returns { updates: [{version, description, isRelease, isOptional}] } for the
+    // GetUpdates returns { updates: [{version, description, isRelease, isOptional}] } for the
     // app itself and registered optional store packages.
     static async Task<Dictionary<string, object>> GetUpdates()
     {
@@ -384,8 +383,7 @@ static class Program
         return new Dictionary<string, object> { { "started", true } };
     }
 
-    // Unified StoreContext initialization with OfflineLicensesChanged handler.
-    // Idempotent across commands.
+    // Every command gets the same StoreContext, with its OfflineLicensesChanged handler.
     static StoreContext EnsureContext()
     {
         // The licence handler is subscribed only when the context is first created, so repeated
